@@ -621,7 +621,7 @@ namespace CascadeEntityDeleteWorkflow
 
                 tracingService?.Trace($"Impersonate user {_Domain}, {_User}");
 
-                WIC = NetworkSecurity.ImpersonateUser(_Domain, _User, crntPasswd, LogonType.LOGON32_LOGON_NETWORK, LogonProvider.LOGON32_PROVIDER_DEFAULT, tracingService);
+                WIC = NetworkSecurity.ImpersonateUser(_Domain, _User, pwd, LogonType.LOGON32_LOGON_NETWORK, LogonProvider.LOGON32_PROVIDER_DEFAULT, tracingService);
             }
 
             string reverseItemLink = inReverseItemLink.Substring(7).Trim(new char[] { '/', '\r', '\n' });
