@@ -30,12 +30,14 @@ namespace CascadeEntityDeleteWorkflow
             context.ContentLength = 0L;
 
             //Fetching the Response stream as XML and getting the form digest
-            HttpWebResponse contextInfoResponse = (HttpWebResponse)context.GetResponse();
-            XDocument xDocument = XDocument.Load(contextInfoResponse.GetResponseStream());
+            using (HttpWebResponse contextInfoResponse = (HttpWebResponse)context.GetResponse())
+            {
+                XDocument xDocument = XDocument.Load(contextInfoResponse.GetResponseStream());
 
-            XNamespace d = "http://schemas.microsoft.com/ado/2007/08/dataservices";
+                XNamespace d = "http://schemas.microsoft.com/ado/2007/08/dataservices";
 
-            return xDocument.Descendants(d + "FormDigestValue").First().Value;
+                return xDocument.Descendants(d + "FormDigestValue").First().Value;
+            }
         }
     }
 }
