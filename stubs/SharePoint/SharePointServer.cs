@@ -59,6 +59,8 @@ namespace SharePoint
                 {
                     try
                     {
+                        // one request a connection: the stand-in closes each connection after its answer
+                        response.KeepAlive = false;
                         Handle(context.Request, response);
                     }
                     catch (Exception ex)
