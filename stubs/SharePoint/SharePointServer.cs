@@ -19,6 +19,7 @@ namespace SharePoint
 
         private readonly HttpListener listener = new HttpListener();
         private readonly string folder, user, password, bearerToken;
+        // answered one request at a time, on one thread
         private readonly HashSet<string> digests = new HashSet<string>(), tokens = new HashSet<string>(), fedAuths = new HashSet<string>();
 
         public SharePointServer(string prefix, string folder, string user, string password, string bearerToken)
@@ -103,18 +104,14 @@ namespace SharePoint
             else if (path.EndsWith("/_api/contextinfo", StringComparison.OrdinalIgnoreCase) && request.HttpMethod == "POST")
             {
                 string digest = Guid.NewGuid().ToString("N");
-                lock (digests)
-                    digests.Add(digest);
+                digests.Add(digest);
                 XNamespace d = "http://schemas.microsoft.com/ado/2007/08/dataservices";
                 Write(response, "application/xml", new XElement(d + "GetContextWebInformation", new XAttribute(XNamespace.Xmlns + "d", d), new XElement(d + "FormDigestValue", digest)).ToString());
             }
             else if (file.Success && request.HttpMethod == "POST" && request.Headers["X-HTTP-Method"] == "DELETE")
             {
-                bool digestIssued;
-                lock (digests)
-                    digestIssued = digests.Contains(request.Headers["X-RequestDigest"] ?? "");
                 string localPath = Path.Combine(folder, file.Groups[1].Value.TrimStart('/'));
-                if (caller != "bearer" && !digestIssued)
+                if (caller != "bearer" && !digests.Contains(request.Headers["X-RequestDigest"] ?? ""))
                     response.StatusCode = 403;
                 else if (!File.Exists(localPath))
                     response.StatusCode = 404;
@@ -135,9 +132,8 @@ namespace SharePoint
                 return "bearer";
             if (authorization.StartsWith("Basic ") && Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Substring(6))) == user + ":" + password)
                 return "basic";
-            lock (fedAuths)
-                if (fedAuths.Contains(request.Cookies["FedAuth"]?.Value ?? ""))
-                    return "cookie";
+            if (fedAuths.Contains(request.Cookies["FedAuth"]?.Value ?? ""))
+                return "cookie";
             return null;
         }
 
@@ -152,23 +148,20 @@ namespace SharePoint
             }
 
             string token = Guid.NewGuid().ToString("N");
-            lock (tokens)
-                tokens.Add(token);
+            tokens.Add(token);
             Write(response, "application/soap+xml", $"<S:Envelope xmlns:S=\"{soap}\" xmlns:wsse=\"{wsse}\" xmlns:wsu=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\"><S:Body><wst:RequestSecurityTokenResponse xmlns:wst=\"http://schemas.xmlsoap.org/ws/2005/02/trust\"><wst:Lifetime><wsu:Expires>{DateTime.UtcNow.AddHours(1):yyyy-MM-ddTHH:mm:ssZ}</wsu:Expires></wst:Lifetime><wst:RequestedSecurityToken><wsse:BinarySecurityToken Id=\"Compact0\">{token}</wsse:BinarySecurityToken></wst:RequestedSecurityToken></wst:RequestSecurityTokenResponse></S:Body></S:Envelope>");
         }
 
         private void SignIn(string token, HttpListenerResponse response)
         {
-            lock (tokens)
-                if (!tokens.Contains(token))
-                {
-                    response.StatusCode = 403;
-                    return;
-                }
+            if (!tokens.Contains(token))
+            {
+                response.StatusCode = 403;
+                return;
+            }
 
             string fedAuth = Guid.NewGuid().ToString("N");
-            lock (fedAuths)
-                fedAuths.Add(fedAuth);
+            fedAuths.Add(fedAuth);
             response.Headers.Add("Set-Cookie", "FedAuth=" + fedAuth + "; path=/");
             response.Headers.Add("Set-Cookie", "rtFa=" + Guid.NewGuid().ToString("N") + "; path=/");
             response.Redirect("/");
