@@ -87,7 +87,7 @@ namespace CrmHost
         public IWorkflowContext ParentContext { get; set; }
         public int Mode { get; set; }
         public int IsolationMode { get; set; }
-        public int Depth { get; set; } = 1;
+        public int Depth { get; set; }
         public string PrimaryEntityName { get; set; }
         public Guid? RequestId { get; set; }
         public string SecondaryEntityName { get; set; }
