@@ -624,33 +624,38 @@ namespace CascadeEntityDeleteWorkflow
                 WIC = NetworkSecurity.ImpersonateUser(_Domain, _User, pwd, LogonType.LOGON32_LOGON_NETWORK, LogonProvider.LOGON32_PROVIDER_DEFAULT, tracingService);
             }
 
-            string reverseItemLink = inReverseItemLink.Substring(7).Trim(new char[] { '/', '\r', '\n' });
-
-
-            tracingService?.Trace("access file " + reverseItemLink);
-
-            bool withinConfiguredFolder = (string.IsNullOrEmpty(LocalPath) && string.IsNullOrEmpty(ExternalPath))
-                || IsInsideFolder(reverseItemLink, LocalPath)
-                || IsInsideFolder(reverseItemLink, ExternalPath);
-
-            if (!withinConfiguredFolder)
+            try
             {
-                tracingService?.Trace("file <" + reverseItemLink + "> is outside the configured attachment folders");
-            }
-            else if (System.IO.File.Exists(reverseItemLink))
-            {
-                System.IO.File.Delete(reverseItemLink);
+                string reverseItemLink = inReverseItemLink.Substring(7).Trim(new char[] { '/', '\r', '\n' });
+
+
+                tracingService?.Trace("access file " + reverseItemLink);
+
+                bool withinConfiguredFolder = (string.IsNullOrEmpty(LocalPath) && string.IsNullOrEmpty(ExternalPath))
+                    || IsInsideFolder(reverseItemLink, LocalPath)
+                    || IsInsideFolder(reverseItemLink, ExternalPath);
+
+                if (!withinConfiguredFolder)
+                {
+                    tracingService?.Trace("file <" + reverseItemLink + "> is outside the configured attachment folders");
+                }
+                else if (System.IO.File.Exists(reverseItemLink))
+                {
+                    System.IO.File.Delete(reverseItemLink);
                 
+                }
+                else
+                {
+                    tracingService?.Trace("file <" + reverseItemLink + "> doesnt exist anymore or istn accessible, request via service");
+                }
             }
-            else
+            finally
             {
-                tracingService?.Trace("file <" + reverseItemLink + "> doesnt exist anymore or istn accessible, request via service");
-            }
-
-            if (WIC != null)
-            {
-                tracingService?.Trace("revert Impersonate user");
-                WIC.Undo();
+                if (WIC != null)
+                {
+                    tracingService?.Trace("revert Impersonate user");
+                    WIC.Undo();
+                }
             }
         }
 

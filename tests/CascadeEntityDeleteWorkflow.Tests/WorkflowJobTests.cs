@@ -121,14 +121,21 @@ namespace CascadeEntityDeleteWorkflow.Tests
             Process.Start("chown", $"-R nobody {folder}").WaitForExit();
             string password = Convert.ToBase64String(Encoding.Unicode.GetBytes("secret"));
             string before = WindowsIdentity.GetCurrent().Name;
-            Func<string, XElement> records = user => Records("activitymimeattachment", $"file://{folder}/owned.txt", Setting("EnableCascadeDelete", "true"),
+            Func<string, string, XElement> records = (user, file) => Records("activitymimeattachment", $"file://{folder}/{file}", Setting("EnableCascadeDelete", "true"),
                 Setting("FileShareConfiguration", $"AttachmentExternalPath|{folder};FileShareUser|{user};FileSharePassword|{password}"));
 
-            string unknown = Run(records("nosuchuser"), "activitymimeattachment");
+            string unknown = Run(records("nosuchuser", "owned.txt"), "activitymimeattachment");
             Assert.True(File.Exists(Path.Combine(folder, "owned.txt")));
             Assert.Contains("Win32Exception", unknown);
 
-            string trace = Run(records(@"WORKGROUP\nobody"), "activitymimeattachment");
+            // root's folder: nobody may not delete in it
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "locked")).FullName, "kept.txt"), "");
+            string denied = Run(records("nobody", "locked/kept.txt"), "activitymimeattachment");
+            Assert.True(File.Exists(Path.Combine(folder, "locked", "kept.txt")));
+            Assert.Contains("UnauthorizedAccessException", denied);
+            Assert.Equal(before, WindowsIdentity.GetCurrent().Name);
+
+            string trace = Run(records(@"WORKGROUP\nobody", "owned.txt"), "activitymimeattachment");
             Assert.False(File.Exists(Path.Combine(folder, "owned.txt")));
             Assert.Contains("Impersonate user WORKGROUP, nobody", trace);
             Assert.Contains("revert Impersonate user", trace);
