@@ -631,8 +631,7 @@ namespace CascadeEntityDeleteWorkflow
 
                 tracingService?.Trace("access file " + reverseItemLink);
 
-                bool withinConfiguredFolder = (string.IsNullOrEmpty(LocalPath) && string.IsNullOrEmpty(ExternalPath))
-                    || IsInsideFolder(reverseItemLink, LocalPath)
+                bool withinConfiguredFolder = IsInsideFolder(reverseItemLink, LocalPath)
                     || IsInsideFolder(reverseItemLink, ExternalPath);
 
                 if (!withinConfiguredFolder)

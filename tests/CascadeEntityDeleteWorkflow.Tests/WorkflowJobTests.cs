@@ -108,10 +108,12 @@ namespace CascadeEntityDeleteWorkflow.Tests
 
             Run(Records("annotation", $"file://{inside}/inside.txt", Setting("EnableCascadeDelete", "true"), configuration));
             string trace = Run(Records("annotation", $"file://{outside}/outside.txt", Setting("EnableCascadeDelete", "TRUE"), configuration));
+            string noFolders = Run(Records("annotation", $"file://{outside}/outside.txt", Setting("EnableCascadeDelete", "true")));
 
             Assert.False(File.Exists(Path.Combine(inside, "inside.txt")));
             Assert.True(File.Exists(Path.Combine(outside, "outside.txt")));
             Assert.Contains("is outside the configured attachment folders", trace);
+            Assert.Contains("is outside the configured attachment folders", noFolders);
         }
 
         [Fact]
