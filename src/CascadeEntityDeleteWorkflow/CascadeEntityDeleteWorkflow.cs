@@ -555,9 +555,9 @@ namespace CascadeEntityDeleteWorkflow
 
                 if (!string.IsNullOrEmpty(configurationValues))
                 {
-                    string[] smabinScrpParam = configurationValues.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                    string[] configurationItems = configurationValues.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 
-                    foreach (string item in smabinScrpParam)
+                    foreach (string item in configurationItems)
                     {
                         string[] value = item.Split("|".ToCharArray());
                         crntConfiguration.Add(value[0], value[1]);
