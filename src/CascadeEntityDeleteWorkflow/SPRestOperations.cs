@@ -10,27 +10,27 @@ namespace CascadeEntityDeleteWorkflow
     {
         public static string GetFormDigest(ICredentials inCredentials, string inSPSiteUrl, CookieContainer inCookies)
         {
-            var response = new Uri(inSPSiteUrl.TrimEnd('/') + "/_api/contextinfo");
+            var contextInfoUri = new Uri(inSPSiteUrl.TrimEnd('/') + "/_api/contextinfo");
 
             //Making POST call using the HttpWebRequest
-            HttpWebRequest context = (HttpWebRequest)WebRequest.Create(response);
+            HttpWebRequest contextInfoRequest = (HttpWebRequest)WebRequest.Create(contextInfoUri);
 
 
             if (inCookies != null)
-                context.CookieContainer = inCookies;
+                contextInfoRequest.CookieContainer = inCookies;
             else
             {
-                context.UseDefaultCredentials = inCredentials == null;
+                contextInfoRequest.UseDefaultCredentials = inCredentials == null;
                 if (inCredentials != null)
-                    context.Credentials = inCredentials;
+                    contextInfoRequest.Credentials = inCredentials;
             }
 
-            context.Method = "POST";
-            context.Headers.Add("X-FORMS_BASED_AUTH_ACCEPTED", "f");
-            context.ContentLength = 0L;
+            contextInfoRequest.Method = "POST";
+            contextInfoRequest.Headers.Add("X-FORMS_BASED_AUTH_ACCEPTED", "f");
+            contextInfoRequest.ContentLength = 0L;
 
             //Fetching the Response stream as XML and getting the form digest
-            using (HttpWebResponse contextInfoResponse = (HttpWebResponse)context.GetResponse())
+            using (HttpWebResponse contextInfoResponse = (HttpWebResponse)contextInfoRequest.GetResponse())
             {
                 XDocument xDocument = XDocument.Load(contextInfoResponse.GetResponseStream());
 
