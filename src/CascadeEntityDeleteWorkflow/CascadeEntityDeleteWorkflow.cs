@@ -203,12 +203,10 @@ namespace CascadeEntityDeleteWorkflow
                                 tracingService?.Trace("decode link");
 
 
-                                string reverseItemLinkB64 = reverseItemLinkCrypted;
-
                                 tracingService?.Trace("Body crypted " + reverseItemLinkCrypted);
 
-                                byte[] toDecodeByte = Convert.FromBase64String(reverseItemLinkB64);
-                                reverseItemLinkB64 = new UnicodeEncoding().GetString(toDecodeByte);
+                                byte[] toDecodeByte = Convert.FromBase64String(reverseItemLinkCrypted);
+                                string reverseItemLinkB64 = new UnicodeEncoding().GetString(toDecodeByte);
 
                                 tracingService?.Trace("Url" + reverseItemLinkB64);
 
@@ -300,7 +298,7 @@ namespace CascadeEntityDeleteWorkflow
                             case "jwt":
                                 crntJwt = keyValue;
 
-                                var encoderbyte = Convert.FromBase64String(new string(crntJwt.ToCharArray().ToArray()));
+                                var encoderbyte = Convert.FromBase64String(crntJwt);
                                 crntJwt = System.Text.Encoding.UTF8.GetString(encoderbyte);
 
                                 crntJwt = new string(crntJwt.ToCharArray().Reverse().ToArray());
@@ -322,8 +320,6 @@ namespace CascadeEntityDeleteWorkflow
 
                 }
 
-                Dictionary<string, string> crntSPConfiguration = new Dictionary<string, string>();
-
                 //Read configuration values for generating file url in Sharepoint
                 string sharePointSiteAbsoluteAddress = "";
                 string uriPath = new Uri(inReverseItemLink).AbsolutePath;
@@ -336,11 +332,9 @@ namespace CascadeEntityDeleteWorkflow
                 {
                     tracingService?.Trace("Read Sharepoint configuration");
 
-                    string configurationValues = rawCrntSPConfiguration;
-
-                    if (!string.IsNullOrEmpty(configurationValues))
+                    if (!string.IsNullOrEmpty(rawCrntSPConfiguration))
                     {
-                        var b64txtbytes = Convert.FromBase64String(new string(configurationValues.ToCharArray().Reverse().ToArray()));
+                        var b64txtbytes = Convert.FromBase64String(new string(rawCrntSPConfiguration.ToCharArray().Reverse().ToArray()));
                         var plainText = System.Text.Encoding.UTF8.GetString(b64txtbytes);
                         var aryValues = plainText.Split("|".ToCharArray());
                         sharePointSiteAbsoluteAddress = aryValues[0];
@@ -380,12 +374,6 @@ namespace CascadeEntityDeleteWorkflow
                 tracingService?.Trace($"receive settings");
 
 
-
-                List<string> crntAllowedAppAddressesList = null;
-                if (!string.IsNullOrEmpty(crntRPTrusts))
-                {
-                    crntAllowedAppAddressesList = new List<string>(crntRPTrusts.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
-                }
 
                 try
                 {
@@ -509,8 +497,6 @@ namespace CascadeEntityDeleteWorkflow
                     {
                         using (WebResponse response = webEx.Response)
                         {
-                            HttpWebResponse httpResponse = (HttpWebResponse)response;
-
                             if (response != null)
                             {
                                 using (Stream respStream = response.GetResponseStream())
@@ -551,11 +537,9 @@ namespace CascadeEntityDeleteWorkflow
             {
                 tracingService?.Trace("Read FileShare configuration");
 
-                string configurationValues = crntFileShareConfiguration;
-
-                if (!string.IsNullOrEmpty(configurationValues))
+                if (!string.IsNullOrEmpty(crntFileShareConfiguration))
                 {
-                    string[] configurationItems = configurationValues.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                    string[] configurationItems = crntFileShareConfiguration.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 
                     foreach (string item in configurationItems)
                     {
