@@ -206,16 +206,16 @@ namespace CascadeEntityDeleteWorkflow
                                 tracingService?.Trace("Body crypted " + reverseItemLinkCrypted);
 
                                 byte[] toDecodeByte = Convert.FromBase64String(reverseItemLinkCrypted);
-                                string reverseItemLinkB64 = new UnicodeEncoding().GetString(toDecodeByte);
+                                string reverseItemLink = new UnicodeEncoding().GetString(toDecodeByte);
 
-                                tracingService?.Trace("Url" + reverseItemLinkB64);
+                                tracingService?.Trace("Url" + reverseItemLink);
 
-                                reverseItemLinkB64 = reverseItemLinkB64.Split(new string[] { "URL=" }, StringSplitOptions.RemoveEmptyEntries)[1].Split(new string[] { "IDList=" }, StringSplitOptions.RemoveEmptyEntries)[0];
+                                reverseItemLink = reverseItemLink.Split(new string[] { "URL=" }, StringSplitOptions.RemoveEmptyEntries)[1].Split(new string[] { "IDList=" }, StringSplitOptions.RemoveEmptyEntries)[0];
 
-                                tracingService?.Trace("Url extracted" + reverseItemLinkB64);
+                                tracingService?.Trace("Url extracted" + reverseItemLink);
 
                                 tracingService?.Trace("delete on sharepoint ");
-                                DeleteItemOnSharepoint(pd, reverseItemLinkB64, settingsDataset, tracingService);
+                                DeleteItemOnSharepoint(pd, reverseItemLink, settingsDataset, tracingService);
 
                             }
                             catch (Exception ex)
