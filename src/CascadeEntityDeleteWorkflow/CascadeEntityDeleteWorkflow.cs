@@ -434,10 +434,10 @@ namespace CascadeEntityDeleteWorkflow
 
                     strUrl = string.Format(strUrl, relUrl);
 
-                    Uri reqCopyUri = new Uri(strUrl.Replace("\r", "").Replace("\n", ""));
+                    Uri reqDeleteUri = new Uri(strUrl.Replace("\r", "").Replace("\n", ""));
 
 
-                    System.Net.HttpWebRequest request = (HttpWebRequest)WebRequest.Create(reqCopyUri);
+                    System.Net.HttpWebRequest request = (HttpWebRequest)WebRequest.Create(reqDeleteUri);
 
                     request.ContentLength = 0;
 
